@@ -22,4 +22,4 @@ UsePAM no
 Subsystem sftp internal-sftp
 PidFile /run/sftp-test-sshd.pid
 CONF
-kill -0 "$(cat /run/sftp-test-sshd.pid 2>/dev/null)" 2>/dev/null || /usr/sbin/sshd -f /etc/ssh/sftp-test.conf
+pgrep -F /run/sftp-test-sshd.pid sshd >/dev/null 2>&1 || /usr/sbin/sshd -f /etc/ssh/sftp-test.conf
