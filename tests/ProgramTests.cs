@@ -32,8 +32,8 @@ namespace SFMS_Passwordless.Tests
         static void AssertUploaded(string fileName, string uploadedName, string port, string passwordless, string privateKeyFilePath, string passphrase)
         {
             var result = Run(fileName, uploadedName, port, passwordless == "true" ? "wrong" : "sftppass", passwordless, privateKeyFilePath, passphrase);
-            Assert.Equal("File uploaded successfully.", result.Output.Trim());
             Assert.Equal("", result.Error);
+            Assert.Equal("File uploaded successfully.", result.Output.Trim());
             Assert.Equal(0, result.ExitCode);
             Assert.Equal("contents of " + fileName, File.ReadAllText(UploadFolder + uploadedName));
         }

@@ -22,4 +22,6 @@ UsePAM no
 Subsystem sftp internal-sftp
 PidFile /run/sftp-test-sshd.pid
 CONF
-pgrep -F /run/sftp-test-sshd.pid sshd >/dev/null 2>&1 || /usr/sbin/sshd -f /etc/ssh/sftp-test.conf
+# Restarts its own sshd, so that a server left from an earlier run never stands in for it.
+pkill -f 'sshd -f /etc/ssh/sftp-test.conf' && sleep 1
+/usr/sbin/sshd -f /etc/ssh/sftp-test.conf
