@@ -1,4 +1,5 @@
 using Renci.SshNet;
+using Renci.SshNet.Common;
 using System;
 using System.Configuration;
 
@@ -20,11 +21,12 @@ namespace SFMS_Passwordless
             bool isPasswordlessConnectivity = bool.Parse(ConfigurationManager.AppSettings["IsPasswordlessConnectivity"]);
             string privateKeyFilePath = ConfigurationManager.AppSettings["PrivateKeyFilePath"];
             string passphrase = ConfigurationManager.AppSettings["Passphrase"]; // Optional, if your key is encrypted
+            string hostKeyFingerprint = ConfigurationManager.AppSettings["HostKeyFingerprint"];
 
-            SFtpUpload(sourceFile, destinationFolder, port, username, password, hostname, isPasswordlessConnectivity, privateKeyFilePath, passphrase);
+            SFtpUpload(sourceFile, destinationFolder, port, username, password, hostname, isPasswordlessConnectivity, privateKeyFilePath, passphrase, hostKeyFingerprint);
         }
 
-        public static void SFtpUpload(string sourcefile, string destinationFolder, int port, string username, string password, string hostname, bool isPasswordlessconnectivity, string privateKeyFilePath, string passphrase)
+        public static void SFtpUpload(string sourcefile, string destinationFolder, int port, string username, string password, string hostname, bool isPasswordlessconnectivity, string privateKeyFilePath, string passphrase, string hostKeyFingerprint)
         {
 
             try
@@ -34,6 +36,9 @@ namespace SFMS_Passwordless
                 // return -1, and Remove then throws; the catch below reports it.
                 string fileName = System.IO.Path.GetFileName(sourcefile).Remove(System.IO.Path.GetFileName(sourcefile).IndexOf("_"));
                 string fileExtension = System.IO.Path.GetExtension(sourcefile);
+                // Trusts only the server whose host key has the configured SHA256 fingerprint
+                // (as ssh-keygen -l prints it, without "SHA256:").
+                EventHandler<HostKeyEventArgs> checkHostKey = (sender, e) => e.CanTrust = e.FingerPrintSHA256 == hostKeyFingerprint;
                 // An empty or missing passphrase loads the key as unencrypted.
                 if (isPasswordlessconnectivity)
                 {
@@ -49,13 +54,14 @@ namespace SFMS_Passwordless
                     {
                         using (var sftp = new SftpClient(hostname, port, username, new PrivateKeyFile[] { keyFile }))
                         {
+                            sftp.HostKeyReceived += checkHostKey;
                             sftp.Connect();
                             // Uploads use a bare file name, so they land in this folder. The call
                             // throws if the folder does not exist.
                             sftp.ChangeDirectory(destinationFolder);
 
                             // FileMode.Open requires the local file to exist already.
-                            using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open))
+                            using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                             {
                                 sftp.BufferSize = 4 * 1024;
                                 sftp.UploadFile(fileStream, fileName + fileExtension);
@@ -68,10 +74,11 @@ namespace SFMS_Passwordless
                     {
                         using (var sftp = new SftpClient(hostname, username, new PrivateKeyFile[] { keyFile }))
                         {
+                            sftp.HostKeyReceived += checkHostKey;
                             sftp.Connect();
                             sftp.ChangeDirectory(destinationFolder);
 
-                            using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open))
+                            using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                             {
                                 sftp.BufferSize = 4 * 1024;
                                 sftp.UploadFile(fileStream, fileName + fileExtension);
@@ -84,12 +91,14 @@ namespace SFMS_Passwordless
                 }
                 else
                 {
-                    using (var sftp = new SftpClient(hostname, port, username, password))
+                    // Port 0 selects the default SSH port here too.
+                    using (var sftp = new SftpClient(hostname, port != 0 ? port : 22, username, password))
                     {
+                        sftp.HostKeyReceived += checkHostKey;
                         sftp.Connect();
                         sftp.ChangeDirectory(destinationFolder);
 
-                        using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open))
+                        using (var fileStream = new System.IO.FileStream(sourcefile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
                             sftp.BufferSize = 4 * 1024;
                             sftp.UploadFile(fileStream, fileName + fileExtension);
@@ -103,8 +112,9 @@ namespace SFMS_Passwordless
             }
             catch (Exception ex)
             {
-                // Failures are only printed, and Main still returns normally.
+                // Failures are printed, and the process ends with exit code 1.
                 Console.Error.WriteLine("SFtpUpload(): Error in Uploading File to SFTP server.  Error: " + ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -2,6 +2,7 @@
 # Starts Debian's OpenSSH server as the local SFTP server for tries and tests (run as root):
 # user sftpuser (password sftppass) with ~/upload, on 127.0.0.1 ports 2222 and 22.
 # Keys: tests/keys/id_plain (unencrypted) and tests/keys/id_pass (passphrase "secret").
+# Prints the server's host key fingerprint, for the HostKeyFingerprint setting.
 set -e
 cd "$(dirname "$0")"
 [ -x /usr/sbin/sshd ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server; }
@@ -16,6 +17,7 @@ ssh-keygen -A
 cat > /etc/ssh/sftp-test.conf <<CONF
 ListenAddress 127.0.0.1:2222
 ListenAddress 127.0.0.1:22
+HostKey /etc/ssh/ssh_host_ed25519_key
 PasswordAuthentication yes
 PubkeyAuthentication yes
 UsePAM no
@@ -25,3 +27,5 @@ CONF
 # Restarts its own sshd, so that a server left from an earlier run never stands in for it.
 pkill -f 'sshd -f /etc/ssh/sftp-test.conf' && sleep 1
 /usr/sbin/sshd -f /etc/ssh/sftp-test.conf
+# The HostKeyFingerprint setting, also read by the tests.
+ssh-keygen -lf /etc/ssh/ssh_host_ed25519_key.pub | cut -d' ' -f2 | cut -d: -f2 | tee keys/host_fingerprint
